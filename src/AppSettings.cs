@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Obrazo.Downloader.Gui;
 
@@ -70,3 +71,7 @@ public sealed record AppSettings
         }
     }
 }
+
+/// <summary>The source-generated serializer that Load and Save use.</summary>
+[JsonSerializable(typeof(AppSettings))]
+internal sealed partial class SettingsJson : JsonSerializerContext;

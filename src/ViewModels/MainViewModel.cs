@@ -12,7 +12,7 @@ using System.Globalization;
 using System.Net.Http;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Downloads.Engine;
+using Obrazo.Downloads.Core;
 
 namespace Obrazo.Downloader.Gui.ViewModels;
 
