@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
 using Obrazo.Downloader.Gui;
+using Obrazo.Downloader.Gui.ViewModels;
 
 namespace Obrazo.Downloader.Tests;
 
